@@ -1,6 +1,6 @@
-using AbstractTcpLib.Core;
+using static AbstractTcpLib.Core;
 using AbstractTcpLib.RequestResponseTransactions;
-using AbstractTcpLib.Server;
+using static AbstractTcpLib.Server;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -224,7 +224,6 @@ namespace AbstractTcpLib
                 if ( useEncryption )
                 {
                     this.SendObject(xml, out errMsg, true, encrypt: useEncryption, encodeAsArray: true, localCrypt: encryptor);
-                    conComplete.Reset();
                     conComplete.WaitOne(5000);
                     if ( newPskStatus == false )
                     {
@@ -232,6 +231,7 @@ namespace AbstractTcpLib
                         connection.Close();
                         return false;
                     }
+                    conComplete.Reset();
                 }
                 else
                 {
@@ -239,7 +239,6 @@ namespace AbstractTcpLib
                 }
                 if ( registered == false )
                 {
-                    conComplete.Reset();
                     conComplete.WaitOne(10000);
                 }
                 if ( registered == false )

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
-using AbstractTcpLib.Core;
+using static AbstractTcpLib.Core;
 
 namespace AbstractTcpLib
 {

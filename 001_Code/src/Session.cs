@@ -6,7 +6,7 @@ using System.Text;
 using System.Net.Sockets;
 using System.Net;
 using System.Threading;
-using AbstractTcpLib.Core;
+using static AbstractTcpLib.Core;
 using System.Security.Cryptography;
 using System.Reflection;
 
@@ -279,11 +279,11 @@ namespace AbstractTcpLib {
                     else {
                         if (comm.deSerialized.GetType() == typeof(byte[])) {
                             //handle file data packet;
-                            CommandHandler(Utilities.GetFileTransferObj("FileTransfer", comm.GetObject()));
+                            CommandHandler(Utilities.GetFileTransferObj("FileTransfer", (byte[])comm.GetObject()));
                         }
                         else callback.Invoke(comm);
                     }
-                }), false, useEncryption, encryptor, callingAssembly:callingAssembly,session:this);
+                }), false, useEncryption, encryptor, callingAsmbly:callingAssembly,session:this);
             }));
             dataInThread.Start();
             if (!useEncryption) {

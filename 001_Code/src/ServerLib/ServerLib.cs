@@ -1,4 +1,4 @@
-using Core;
+using static AbstractTcpLib.Core;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

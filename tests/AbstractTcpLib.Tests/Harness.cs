@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Threading;
+using AbstractTcpLib;
+using Xunit;
+using static AbstractTcpLib.Core;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AbstractTcpLib.Tests
+{
+    /// <summary>
+    /// A Server on 127.0.0.1 whose callbacks are collected, and clients whose callbacks are collected.
+    /// </summary>
+    public sealed class Harness : IDisposable
+    {
+        public readonly BlockingCollection<CommData> serverData = new BlockingCollection<CommData>();
+        public readonly BlockingCollection<XmlObject> connections = new BlockingCollection<XmlObject>();
+        public readonly BlockingCollection<XmlObject> disconnections = new BlockingCollection<XmlObject>();
+        public readonly Server server;
+        public readonly ushort port;
+
+        public Harness(ushort port, bool useEncryption = false, bool requireLogin = false)
+        {
+            this.port = port;
+            server = new Server(serverData.Add, useEncryption, requireLogin);
+            server.connections = connections.Add;
+            server.disconnections = disconnections.Add;
+            server.Start(IPAddress.Loopback, port);
+            for (int i = 0; i < 500 && !server.Running(); i++)
+                Thread.Sleep(10);
+            Thread.Sleep(50);
+        }
+
+        public Client Connect(string id, BlockingCollection<CommData> received, bool useEncryption = false)
+        {
+            Client client = new Client(received.Add);
+            Assert.True(client.Connect("127.0.0.1", port, id, out string errMsg, useEncryption), errMsg);
+            return client;
+        }
+
+        public Session GetSession(string id)
+        {
+            Assert.True(server.GetSession(id, out Session session, out string errMsg), errMsg);
+            return session;
+        }
+
+        /// <summary>The next item that matches, waiting up to ten seconds.</summary>
+        public static T Next<T>(BlockingCollection<T> items, Func<T, bool> match = null)
+        {
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (items.TryTake(out T item, end - DateTime.Now > TimeSpan.Zero ? end - DateTime.Now : TimeSpan.Zero))
+            {
+                if (match == null || match(item))
+                    return item;
+            }
+            throw new TimeoutException("Nothing arrived.");
+        }
+
+        public void Dispose()
+        {
+            server.Close();
+        }
+    }
+}

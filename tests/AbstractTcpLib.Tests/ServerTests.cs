@@ -1,0 +1,30 @@
+using System.Collections.Concurrent;
+using AbstractTcpLib;
+using Xunit;
+using static AbstractTcpLib.Core;
+
+namespace AbstractTcpLib.Tests
+{
+    public class ServerTests
+    {
+        [Fact]
+        public void ClientConnectsAndSendsAndDuplicateIdIsRefused()
+        {
+            using (Harness h = new Harness(23101))
+            {
+                BlockingCollection<CommData> received = new BlockingCollection<CommData>();
+                Client client = h.Connect("alpha", received);
+                Assert.Contains("alpha", Harness.Next(h.connections).ToString(false));
+                Assert.True(client.Send("hello", out string errMsg), errMsg);
+                CommData data = Harness.Next(h.serverData);
+                Assert.Equal("hello", data.deSerialized);
+                Assert.Equal("alpha", data.sessionId);
+
+                Client duplicate = new Client(received.Add);
+                Assert.False(duplicate.Connect("127.0.0.1", h.port, "alpha", out errMsg));
+                Assert.Equal("Duplicate session.", errMsg);
+                client.Close();
+            }
+        }
+    }
+}
