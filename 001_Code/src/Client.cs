@@ -227,7 +227,7 @@ namespace AbstractTcpLib
                     conComplete.WaitOne(5000);
                     if ( newPskStatus == false )
                     {
-                        errMsg = serverError;
+                        errMsg = registrationError;
                         connection.Close();
                         return false;
                     }
