@@ -246,6 +246,7 @@ namespace AbstractTcpLib
                 lock (threadLock)
                 {
                     using (MemoryStream MemStream = new MemoryStream())
+                    using (ICryptoTransform Encryptor = this.Encryptor = aes.CreateEncryptor(KeyBytes, InitialVectorBytes))
                     using (EncryptingCryptoStream = new CryptoStream(MemStream, Encryptor, CryptoStreamMode.Write))
                     {
                         EncryptingCryptoStream.Write(PlainTextBytes, 0, PlainTextBytes.Length);

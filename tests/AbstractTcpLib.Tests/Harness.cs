@@ -40,9 +40,14 @@ namespace AbstractTcpLib.Tests
             return client;
         }
 
+        /// <summary>The server's session, waiting up to five seconds for it to be registered.</summary>
         public Session GetSession(string id)
         {
-            Assert.True(server.GetSession(id, out Session session, out string errMsg), errMsg);
+            Session session = null;
+            string errMsg = "";
+            for (int i = 0; i < 500 && !server.GetSession(id, out session, out errMsg); i++)
+                Thread.Sleep(10);
+            Assert.True(session != null, errMsg);
             return session;
         }
 
