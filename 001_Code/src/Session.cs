@@ -247,10 +247,6 @@ namespace AbstractTcpLib {
                 encryptor.Close();
                 encryptor = new AesEncryptor(pskToUse, "Kosher", "SHA1", 1, "OFRna73m*aze01xY", 256);
                 psk = pskToUse;
-                ThreadPool.QueueUserWorkItem(new WaitCallback((object o) => {
-                    XmlObject retObj2 = Utilities.GetInternalObj("SessionRegistered", "");
-                    SendObject(retObj2, out errMsg, true, null, this.useEncryption, this.encryptor, true);
-                }));
             }
             state = new Server.StateObject { socket = connection };
             Thread dataInThread = new Thread(new ThreadStart(() => {
@@ -292,12 +288,6 @@ namespace AbstractTcpLib {
             }
             if (waitForRegistration) {
                 conComplete.WaitOne(10000);
-            }
-            else {
-                if (!(useEncryption & doPskUpdate)) {
-                    XmlObject retObj2 = Utilities.GetInternalObj("SessionRegistered", "");
-                    SendObject(retObj2, out errMsg, true, null, this.useEncryption, this.encryptor, true);
-                }
             }
         }
 

@@ -55,7 +55,6 @@ namespace AbstractTcpLib.Tests
             {
                 BlockingCollection<CommData> received = new BlockingCollection<CommData>();
                 Client client = h.Connect("alpha", received, useEncryption: true);
-                Harness.Next(h.connections);
                 Client duplicate = new Client(received.Add);
                 Assert.False(duplicate.Connect("127.0.0.1", h.port, "alpha", out string errMsg, true));
                 Assert.Equal("Duplicate session.", errMsg);

@@ -40,14 +40,17 @@ namespace AbstractTcpLib.Tests
             return client;
         }
 
-        /// <summary>The server's session, waiting up to five seconds for it to be registered.</summary>
+        /// <summary>Creates the client's subsession and returns it.</summary>
+        public static Session CreateSubSession(Client client, string name)
+        {
+            Assert.True(client.CreateSubSession(name, out string errMsg), errMsg);
+            Assert.True(client.GetSubSession(name, out Session subSession, out errMsg), errMsg);
+            return subSession;
+        }
+
         public Session GetSession(string id)
         {
-            Session session = null;
-            string errMsg = "";
-            for (int i = 0; i < 500 && !server.GetSession(id, out session, out errMsg); i++)
-                Thread.Sleep(10);
-            Assert.True(session != null, errMsg);
+            Assert.True(server.GetSession(id, out Session session, out string errMsg), errMsg);
             return session;
         }
 

@@ -19,11 +19,32 @@ namespace AbstractTcpLib.Tests
                 CommData data = Harness.Next(h.serverData);
                 Assert.Equal("hello", data.deSerialized);
                 Assert.Equal("alpha", data.sessionId);
+                Assert.True(h.GetSession("alpha").Send("hello back", out errMsg), errMsg);
+                Assert.Equal("hello back", Harness.Next(received, d => d.deSerialized is string).deSerialized);
 
                 Client duplicate = new Client(received.Add);
                 Assert.False(duplicate.Connect("127.0.0.1", h.port, "alpha", out errMsg));
                 Assert.Equal("Duplicate session.", errMsg);
                 client.Close();
+            }
+        }
+
+        [Fact]
+        public void BackslashIdIsRefusedAndAPortInUseReachesTheCallback()
+        {
+            using (Harness h = new Harness(23102))
+            {
+                Client client = new Client(data => { });
+                Assert.False(client.Connect("127.0.0.1", h.port, "alpha\\sub", out string errMsg));
+                Assert.Equal("Connection Ids (Session Ids) may not contain the character '\\'", errMsg);
+                Assert.False(client.Connected());
+
+                using (Harness second = new Harness(23102))
+                {
+                    XmlObject error = (XmlObject)Harness.Next(second.serverData).deSerialized;
+                    Assert.Equal("ListenerException", error.Name);
+                    Assert.False(second.server.Running());
+                }
             }
         }
     }

@@ -533,6 +533,7 @@ namespace AbstractTcpLib
 
                                     }), socket, localEndPoint, sessionId, callingAssembly, sessionEncrypted || useEncryption, psk, login, true)))
                                         {
+                                            sessionCollection[sessionId].Send(Utilities.GetInternalObj("SessionRegistered", ""), out string regErr, true);
                                             CommandHandler(data.sessionId, (XmlObject)data.deSerialized);
                                             return;
                                         }
@@ -585,6 +586,7 @@ namespace AbstractTcpLib
                                                 socket.Close();
                                                 return;
                                             }
+                                            newSession.Send(Utilities.GetInternalObj("SessionRegistered", ""), out string regErr, true);
                                             sessionRejected = false;
                                             sessionAccepted = true;
                                             CommandHandler(sessionId + @"\" + subSessionName, o);

@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+using AbstractTcpLib;
+using Xunit;
+using static AbstractTcpLib.Core;
+
+namespace AbstractTcpLib.Tests
+{
+    public class FileTransferTests
+    {
+        private static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "abstracttcplib-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        private static byte[] WriteFile(string path)
+        {
+            byte[] bytes = new byte[300000];   // more than two 128 KiB chunks
+            new Random(7).NextBytes(bytes);
+            File.WriteAllBytes(path, bytes);
+            return bytes;
+        }
+
+        [Fact]
+        public void SendFileDeliversTheWholeFile()
+        {
+            using (Harness h = new Harness(23151))
+            {
+                BlockingCollection<FileTransfer> receiving = new BlockingCollection<FileTransfer>();
+                h.server.receivingFile = receiving.Add;
+                Client client = h.Connect("alpha", new BlockingCollection<CommData>());
+                Session sub = Harness.CreateSubSession(client, "files");
+                string source = Path.Combine(TempFolder(), "source.bin"), target = TempFolder();
+                byte[] bytes = WriteFile(source);
+
+                ManualResetEvent complete = new ManualResetEvent(false);
+                int progressCalls = 0;
+                Assert.True(sub.SendFile(source, target, "copy.bin", () => complete.Set(), p => Interlocked.Increment(ref progressCalls), e => { }, out string errMsg), errMsg);
+                Assert.Equal("copy.bin", Harness.Next(receiving).FileName());
+                Assert.True(complete.WaitOne(10000));
+                Assert.True(progressCalls > 0);
+                Thread.Sleep(200);
+                Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(target, "copy.bin")));
+
+                Assert.False(sub.SendFile(Path.Combine(target, "missing.bin"), target, "x.bin", null, null, null, out errMsg));
+                Assert.Equal("The file does not exist.", errMsg);
+                client.Close();
+            }
+        }
+
+        [Fact]
+        public void GetFilePullsAFileFromTheServer()
+        {
+            using (Harness h = new Harness(23152))
+            {
+                Client client = h.Connect("alpha", new BlockingCollection<CommData>());
+                BlockingCollection<FileTransfer> receiving = new BlockingCollection<FileTransfer>();
+                client.receivingAFile = receiving.Add;
+                Session sub = Harness.CreateSubSession(client, "files");
+                string source = Path.Combine(TempFolder(), "source.bin"), target = TempFolder();
+                byte[] bytes = WriteFile(source);
+
+                ManualResetEvent complete = new ManualResetEvent(false);
+                Assert.True(sub.GetFile(source, target, "pulled.bin", () => complete.Set(), null, null, out string errMsg), errMsg);
+                Assert.Equal("pulled.bin", Harness.Next(receiving).FileName());
+                Assert.True(complete.WaitOne(10000));
+                Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(target, "pulled.bin")));
+                client.Close();
+            }
+        }
+    }
+}
