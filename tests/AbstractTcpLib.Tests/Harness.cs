@@ -21,6 +21,13 @@ namespace AbstractTcpLib.Tests
         public readonly Server server;
         public readonly ushort port;
 
+        static Harness()
+        {
+            // Mono's thread pool starts with one thread per core and adds more slowly; the library blocks pool
+            // threads while it waits for replies that other pool threads deliver, as .NET's I/O threads would.
+            ThreadPool.SetMinThreads(64, 64);
+        }
+
         public Harness(ushort port, bool useEncryption = false, bool requireLogin = false)
         {
             this.port = port;

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net;
 using AbstractTcpLib;
 using Xunit;
 using static AbstractTcpLib.Core;
@@ -39,12 +40,11 @@ namespace AbstractTcpLib.Tests
                 Assert.Equal("Connection Ids (Session Ids) may not contain the character '\\'", errMsg);
                 Assert.False(client.Connected());
 
-                using (Harness second = new Harness(23102))
-                {
-                    XmlObject error = (XmlObject)Harness.Next(second.serverData).deSerialized;
-                    Assert.Equal("ListenerException", error.Name);
-                    Assert.False(second.server.Running());
-                }
+                BlockingCollection<CommData> secondData = new BlockingCollection<CommData>();
+                Server second = new Server(secondData.Add);
+                second.Start(IPAddress.Loopback, h.port);
+                Assert.Equal("ListenerException", ((XmlObject)Harness.Next(secondData).deSerialized).Name);
+                Assert.False(second.Running());
             }
         }
     }
