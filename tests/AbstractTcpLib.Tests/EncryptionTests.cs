@@ -30,7 +30,7 @@ namespace AbstractTcpLib.Tests
         }
 
         [Fact]
-        public void EncryptedSessionCarriesEveryObjectBothWays()
+        public void EncryptedSessionAndSubSessionCarryEveryObject()
         {
             using (Harness h = new Harness(23111, useEncryption: true))
             {
@@ -43,6 +43,12 @@ namespace AbstractTcpLib.Tests
                     Assert.Equal(text, Harness.Next(h.serverData).deSerialized);
                     Assert.True(session.Send(text + " back", out errMsg), errMsg);
                     Assert.Equal(text + " back", Harness.Next(received, d => d.deSerialized is string).deSerialized);
+                }
+                Session sub = Harness.CreateSubSession(client, "sub");
+                foreach (string text in new[] { "three", "four" })
+                {
+                    Assert.True(sub.Send(text, out string errMsg), errMsg);
+                    Assert.Equal(text, Harness.Next(h.serverData, d => d.deSerialized is string).deSerialized);
                 }
                 client.Close();
             }
