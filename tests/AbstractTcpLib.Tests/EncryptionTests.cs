@@ -55,6 +55,23 @@ namespace AbstractTcpLib.Tests
         }
 
         [Fact]
+        public void PlainServerServesAnEncryptedClient()
+        {
+            using (Harness h = new Harness(23113))
+            {
+                BlockingCollection<CommData> received = new BlockingCollection<CommData>();
+                Client client = h.Connect("alpha", received, useEncryption: true);
+                Assert.True(h.GetSession("alpha").IsEncrypted());
+                foreach (string text in new[] { "one", "two" })
+                {
+                    Assert.True(client.Send(text, out string errMsg), errMsg);
+                    Assert.Equal(text, Harness.Next(h.serverData).deSerialized);
+                }
+                client.Close();
+            }
+        }
+
+        [Fact]
         public void EncryptedConnectReportsTheRefusal()
         {
             using (Harness h = new Harness(23112, useEncryption: true))

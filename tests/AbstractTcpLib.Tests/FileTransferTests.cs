@@ -69,7 +69,32 @@ namespace AbstractTcpLib.Tests
                 Assert.Equal("pulled.bin", Harness.Next(receiving).FileName());
                 Assert.True(complete.WaitOne(10000));
                 Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(target, "pulled.bin")));
+
+                Assert.False(sub.GetFile(Path.Combine(target, "missing.bin"), target, "x.bin", null, null, null, out errMsg));
+                Assert.Equal("The file does not exist.", errMsg);
                 client.Close();
+            }
+        }
+
+        [Fact]
+        public void CancelReachesTheErrorCallbacksOfBothEnds()
+        {
+            using (Harness h = new Harness(23153))
+            {
+                BlockingCollection<string> errors = new BlockingCollection<string>();
+                h.server.receivingFile = transfer => transfer.transferError = errors.Add;
+                Client client = h.Connect("alpha", new BlockingCollection<CommData>());
+                Session sub = Harness.CreateSubSession(client, "files");
+                string folder = TempFolder(), source = Path.Combine(folder, "big.bin");
+                File.WriteAllBytes(source, new byte[20000000]);
+
+                Assert.True(sub.SendFile(source, Path.Combine(folder, "target"), "big.bin", null, null, errors.Add, out string errMsg), errMsg);
+                sub.GetCurrentFileTransfer().Cancel();
+                string[] both = { Harness.Next(errors), Harness.Next(errors) };
+                Assert.Contains("Canceled by user", both);
+                Assert.Contains("Aborted by remote machine. The error returned is: Canceled by user", both);
+                client.Close();
+                Directory.Delete(folder, true);
             }
         }
     }

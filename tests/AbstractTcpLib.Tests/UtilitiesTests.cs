@@ -20,6 +20,7 @@ namespace AbstractTcpLib.Tests
             Assert.True(Utilities.GetIpAddress("localhost", out IPAddress address, out string errMsg), errMsg);
             Assert.Equal(AddressFamily.InterNetwork, address.AddressFamily);
             Assert.Contains(IPAddress.Loopback, Utilities.ResolveIpAddresses("localhost"));
+            Assert.All(Utilities.GetLocalIpAddresses(), ip => Assert.Equal(AddressFamily.InterNetwork, ip.AddressFamily));
 
             Assert.False(Utilities.GetIpAddress("bad..name", out address, out errMsg));   // refused by the resolver itself: no query leaves the machine
             Assert.Null(address);
