@@ -156,7 +156,6 @@ namespace AbstractTcpLib
                      
             if ( connection.Connected )
             {
-                string serverError = "";
                 string registrationError = "";
                 bool newPskStatus = false;
                 XmlObject xml = new XmlObject("ATcpLib");

@@ -43,7 +43,6 @@ namespace AbstractTcpLib.Tests
                 Assert.Equal("copy.bin", Harness.Next(receiving).FileName());
                 Assert.True(complete.WaitOne(10000));
                 Assert.True(progressCalls > 0);
-                Thread.Sleep(200);
                 Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(target, "copy.bin")));
 
                 Assert.False(sub.SendFile(Path.Combine(target, "missing.bin"), target, "x.bin", null, null, null, out errMsg));
