@@ -1271,6 +1271,7 @@ namespace AbstractTcpLib
                     }
                     catch (Exception e)
                     {
+                        callback.Invoke(new CommData(GetInternalObj("disconnected", ""), (session != null) ? session.GetSessionId() : ""));
                         try
                         {
                             state.dataIn.Close();

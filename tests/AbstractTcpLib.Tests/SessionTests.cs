@@ -31,10 +31,14 @@ namespace AbstractTcpLib.Tests
 
                 Session serverSession = h.GetSession("alpha");
                 Assert.True(serverSession.GetSubSession("sub", out Session _, out errMsg), errMsg);
-                Assert.True(client.CloseSubSession("sub", out errMsg), errMsg);
-                Assert.True(Eventually(() => !client.GetSubSession("sub", out Session _, out string _)));
-                Assert.True(Eventually(() => !serverSession.GetSubSession("sub", out Session _, out string _)));
-                Assert.True(client.CreateSubSession("sub", out errMsg), errMsg);
+                // Closed at once after it is made, too: a close while the registration is still being handled.
+                for (int round = 0; round < 20; round++)
+                {
+                    Assert.True(client.CloseSubSession("sub", out errMsg), errMsg);
+                    Assert.True(Eventually(() => !client.GetSubSession("sub", out Session _, out string _)));
+                    Assert.True(Eventually(() => !serverSession.GetSubSession("sub", out Session _, out string _)));
+                    Assert.True(client.CreateSubSession("sub", out errMsg), errMsg);
+                }
 
                 Assert.False(client.CloseSubSession("unknown", out errMsg));
                 Assert.Equal("Subsession not found in the collection.", errMsg);
