@@ -36,6 +36,7 @@ namespace CsAbstractTcpServer
             Console.WriteLine("Listening on " + args[0] + ":" + port + ". Press Enter to stop.");
             Console.ReadLine();
             server.Close();
+            Environment.Exit(0); // Mono can hang at exit while the listening thread ends
         }
 
         /// <summary>
