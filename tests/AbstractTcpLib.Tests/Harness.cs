@@ -35,9 +35,16 @@ namespace AbstractTcpLib.Tests
             server.connections = connections.Add;
             server.disconnections = disconnections.Add;
             server.Start(IPAddress.Loopback, port);
-            for (int i = 0; i < 500 && !server.Running(); i++)
-                Thread.Sleep(10);
+            Eventually(server.Running);
             Thread.Sleep(50);
+        }
+
+        /// <summary>Whether the condition holds within five seconds.</summary>
+        public static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 500 && !condition(); i++)
+                Thread.Sleep(10);
+            return condition();
         }
 
         public Client Connect(string id, BlockingCollection<CommData> received, bool useEncryption = false)

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Threading;
 using AbstractTcpLib;
 using Xunit;
 using static AbstractTcpLib.Core;
@@ -12,13 +11,6 @@ namespace AbstractTcpLib.Tests
     /// </summary>
     public class SessionTests
     {
-        private static bool Eventually(System.Func<bool> condition)
-        {
-            for (int i = 0; i < 500 && !condition(); i++)
-                Thread.Sleep(10);
-            return condition();
-        }
-
         [Fact]
         public void SubSessionCarriesDataAndClosesOnBothEnds()
         {
@@ -35,8 +27,8 @@ namespace AbstractTcpLib.Tests
                 for (int round = 0; round < 20; round++)
                 {
                     Assert.True(client.CloseSubSession("sub", out errMsg), errMsg);
-                    Assert.True(Eventually(() => !client.GetSubSession("sub", out Session _, out string _)));
-                    Assert.True(Eventually(() => !serverSession.GetSubSession("sub", out Session _, out string _)));
+                    Assert.True(Harness.Eventually(() => !client.GetSubSession("sub", out Session _, out string _)));
+                    Assert.True(Harness.Eventually(() => !serverSession.GetSubSession("sub", out Session _, out string _)));
                     Assert.True(client.CreateSubSession("sub", out errMsg), errMsg);
                 }
 
@@ -108,7 +100,7 @@ namespace AbstractTcpLib.Tests
 
                 h.GetSession("beta");
                 h.server.Close();
-                Assert.True(Eventually(() => !beta.Connected()));
+                Assert.True(Harness.Eventually(() => !beta.Connected()));
             }
         }
     }
