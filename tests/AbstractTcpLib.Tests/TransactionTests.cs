@@ -23,6 +23,8 @@ namespace AbstractTcpLib.Tests
                 Assert.Equal(42, Harness.Next(responses));
                 Assert.True(h.server.SendRequest("greet", serverSub, "server", responses.Add, () => responses.Add("timeout"), 5000));
                 Assert.Equal("hello server", Harness.Next(responses));
+                Assert.True(h.server.SendRequest("greet", h.GetSession("alpha"), "main", responses.Add, () => responses.Add("timeout"), 5000));
+                Assert.Equal("hello main", Harness.Next(responses));
                 client.Close();
             }
         }

@@ -87,7 +87,7 @@ namespace AbstractTcpLib.RequestResponseTransactions
             {
                 errMessag = "";
                 this.request = request;
-                this.sessionId = session.GetSessionId().Contains("\\") ? session.GetSessionId() : session.parentId + "\\" + session.GetSessionId();
+                this.sessionId = session.GetSessionId().Contains("\\") || session.parentId == null ? session.GetSessionId() : session.parentId + "\\" + session.GetSessionId();
 
                 this.q = new AbstractTcpLib.XmlObject("ATcpLib");
                 this.q.AddAttribute("internal", "request");
