@@ -408,6 +408,7 @@ namespace AbstractTcpLib
                         serializedObject = Inflate(serializedObject);
 
                     BinaryFormatter binaryFormatter = new BinaryFormatter();
+                    binaryFormatter.Binder = new SafeBinder(assembly);
                     o = binaryFormatter.Deserialize(new MemoryStream(serializedObject));
                     type = o.GetType();
                 }
@@ -596,13 +597,49 @@ namespace AbstractTcpLib
                 return xo;
             }
 
-            public class TypeConvertor : SerializationBinder
+            /// <summary>
+            /// Binds each type as it was written, and only the types that sessions exchange: primitives, strings, and
+            /// collections and arrays of them, and the types of this library and of the calling program. Any other type
+            /// (a delegate, a type of another assembly) is refused, so that data from the network runs no other type's code.
+            /// </summary>
+            public class SafeBinder : SerializationBinder
             {
-                private Assembly targetAssembly = null;
+                protected Assembly targetAssembly = null;
 
-                public TypeConvertor(Assembly targetAssembly)
+                public SafeBinder(Assembly targetAssembly)
                 {
                     this.targetAssembly = targetAssembly;
+                }
+
+                public override Type BindToType(string assemblyName, string typeName)
+                {
+                    return Allowed(Type.GetType(String.Format("{0}, {1}", typeName, assemblyName), false));
+                }
+
+                protected Type Allowed(Type type)
+                {
+                    if (type == null || !IsAllowed(type))
+                        throw new SerializationException("The type " + ((type == null) ? "named in the data" : type.FullName) + " is not one that sessions exchange.");
+                    return type;
+                }
+
+                private Boolean IsAllowed(Type type)
+                {
+                    if (type.IsArray)
+                        return IsAllowed(type.GetElementType());
+                    if (type.IsGenericType && !type.GetGenericArguments().All(IsAllowed))
+                        return false;
+                    if (type.Assembly == typeof(Core).Assembly || type.Assembly == targetAssembly)
+                        return true;
+                    return type.Assembly == typeof(object).Assembly && (type.IsPrimitive || type == typeof(string) || type == typeof(object) || type == typeof(decimal) || type == typeof(DateTime)
+                        || type.Namespace == "System.Collections" || type.Namespace == "System.Collections.Generic");
+                }
+            }
+
+            public class TypeConvertor : SafeBinder
+            {
+                public TypeConvertor(Assembly targetAssembly) : base(targetAssembly)
+                {
                 }
 
                 public override Type BindToType(string assemblyName, string typeName)
@@ -641,7 +678,7 @@ namespace AbstractTcpLib
                         }
                     }
 
-                    return typeToDeserialize;
+                    return Allowed(typeToDeserialize);
                 }
             }
 
@@ -780,8 +817,8 @@ namespace AbstractTcpLib
                                         }
                                         catch (Exception e)
                                         {
-                                            //an app can send a byte[] that is not an atcp xml object
-                                            o = null;
+                                            //an app can send a byte[] that is not an atcp xml object; encrypted, it did not decrypt to one
+                                            o = (useEncryption) ? "Encryption Failure" : null;
                                         }
                                     }
                                     else
@@ -844,11 +881,11 @@ namespace AbstractTcpLib
                             }
                             else
                             {
-                                bytesRead = new Byte[state.dataIn.Length - state.expectedPacketSize];
-                                state.dataIn.Read(bytesRead, 0, bytesRead.Length);
+                                Byte[] leftover = new Byte[state.dataIn.Length - state.expectedPacketSize];
+                                state.dataIn.Read(leftover, 0, leftover.Length);
                                 state.dataIn.SetLength(0);          //clear the memory stream
                                 state.dataIn.Position = 0;			//set to beginning of stream
-                                state.dataIn.Write(bytesRead, 0, bytesRead.Length);//write the array from the beginning
+                                state.dataIn.Write(leftover, 0, leftover.Length);//write the array from the beginning
                             }
 
 
@@ -1086,7 +1123,7 @@ namespace AbstractTcpLib
                                         }
                                         catch(Exception _e)
                                         {
-                                            o = null;
+                                            o = (useEncryption) ? "Encryption Failure" : null;
                                         }
                                     }
                                     else
@@ -1149,11 +1186,11 @@ namespace AbstractTcpLib
                             }
                             else
                             {
-                                bytesRead = new Byte[state.dataIn.Length - state.expectedPacketSize];
-                                state.dataIn.Read(bytesRead, 0, bytesRead.Length);
+                                Byte[] leftover = new Byte[state.dataIn.Length - state.expectedPacketSize];
+                                state.dataIn.Read(leftover, 0, leftover.Length);
                                 state.dataIn.SetLength(0);          //clear the memory stream
                                 state.dataIn.Position = 0;			//set to beginning of stream
-                                state.dataIn.Write(bytesRead, 0, bytesRead.Length);//write the array from the beginning
+                                state.dataIn.Write(leftover, 0, leftover.Length);//write the array from the beginning
                             }
 
 
@@ -1507,7 +1544,7 @@ namespace AbstractTcpLib
                     user.DisplayName = displayName;
                     user.Name = username;
                     user.Description = description;
-                    user.UserCannotChangePassword = canChangePwd;
+                    user.UserCannotChangePassword = !canChangePwd;
                     user.PasswordNeverExpires = pwdExpires;
 
                     user.SetPassword(password);

@@ -44,6 +44,12 @@ namespace AbstractTcpLib.Tests
                     Assert.True(session.Send(text + " back", out errMsg), errMsg);
                     Assert.Equal(text + " back", Harness.Next(received, d => d.deSerialized is string).deSerialized);
                 }
+                // An array-encoded packet that is no message of the library's: the session goes on.
+                PacketOptions arrayOptions = new PacketOptions { dataFormat = PacketOptions.DataFormat.ByteArray, compression = PacketOptions.Compression.Disabled };
+                session.GetConnectionSocket().Send(Utilities.CreatePacket(new byte[] { 1, 2, 3 }, session.GetEncryptor(), true, arrayOptions));
+                Assert.True(session.Send("after", out string afterErr), afterErr);
+                Harness.Next(received, d => "after".Equals(d.deSerialized));
+
                 Session sub = Harness.CreateSubSession(client, "sub");
                 foreach (string text in new[] { "three", "four" })
                 {

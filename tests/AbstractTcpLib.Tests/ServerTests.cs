@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using AbstractTcpLib;
 using Xunit;
@@ -26,6 +27,21 @@ namespace AbstractTcpLib.Tests
                 Client duplicate = new Client(received.Add);
                 Assert.False(duplicate.Connect("127.0.0.1", h.port, "alpha", out errMsg));
                 Assert.Equal("Duplicate session.", errMsg);
+                client.Close();
+            }
+        }
+
+        [Fact]
+        public void TwoPacketsInOneReceiveEachCarryTheirOwnData()
+        {
+            using (Harness h = new Harness(23103))
+            {
+                BlockingCollection<CommData> received = new BlockingCollection<CommData>();
+                Client client = h.Connect("alpha", received);
+                byte[] first = Utilities.CreatePacket("first", null, false), second = Utilities.CreatePacket("second", null, false);
+                h.GetSession("alpha").GetConnectionSocket().Send(first.Concat(second).ToArray());
+                Assert.Equal(first.Skip(5), Harness.Next(received, d => "first".Equals(d.deSerialized)).data);
+                Assert.Equal(second.Skip(5), Harness.Next(received, d => "second".Equals(d.deSerialized)).data);
                 client.Close();
             }
         }

@@ -44,6 +44,10 @@ namespace AbstractTcpLib.Tests
 
             XmlObject garbage = (XmlObject)Utilities.DeSerialize(new byte[] { 1, 2, 3 }, ref type, PacketOptions.Compression.Disabled, Assembly.GetExecutingAssembly());
             Assert.Equal("DeserializationException", garbage.Name);
+
+            // Only the types sessions exchange are read back: another framework type is refused.
+            byte[] other = Utilities.Serialize(new System.Text.StringBuilder("text"), PacketOptions.Compression.Disabled);
+            Assert.Equal("DeserializationException", Assert.IsType<XmlObject>(Utilities.DeSerialize(other, ref type, PacketOptions.Compression.Disabled, Assembly.GetExecutingAssembly())).Name);
         }
 
         [Fact]
