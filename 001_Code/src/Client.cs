@@ -151,6 +151,7 @@ namespace AbstractTcpLib
             catch(Exception e)
             {
                 errMsg = e.Message;
+                connection.Close();
                 return false;
             }
                      
@@ -244,6 +245,7 @@ namespace AbstractTcpLib
                 {
                     errMsg = registrationError;
                     errMsg = errMsg.Equals("") ? "Registration failure" : errMsg;
+                    connection.Close();
                 }
                 return registered;
             }
@@ -330,6 +332,7 @@ namespace AbstractTcpLib
             catch (Exception e)
             {
                 errMsg = e.Message;
+                localConnection.Close();
                 return false;
             }
             if (localConnection.Connected)
@@ -353,6 +356,7 @@ namespace AbstractTcpLib
                 if ( SendObject(reg, out errMsg, true, socket: localConnection, encrypt: useEncryption, localCrypt: localCrypt, encodeAsArray: true) == false)
                 {
                     errMsg = "Couldn't send data to the server!";
+                    localConnection.Close();
                     return false;
                 }
                 else
@@ -370,7 +374,12 @@ namespace AbstractTcpLib
                     {
                         pskComplete.Set();
                     }), true);
-                    pskComplete.WaitOne();
+                    if ( pskComplete.WaitOne(5000) == false )
+                    {
+                        errMsg = "The server did not complete this subsession's key update.";
+                        session.Close();
+                        return false;
+                    }
                     session.parentId = connectionId;
                     if ( SubSessionCollection.TryAdd(subsessionName, session) == false )
                     {
@@ -680,6 +689,8 @@ namespace AbstractTcpLib
                 data = Utilities.CreatePacket(serializableObject, localCrypt, encrypt, null);
             }
             ManualResetEvent sendComplete = new ManualResetEvent(false);
+            string sendErr = "";
+            bool succeeded = true;
             sendComplete.Reset();
             try
             {
@@ -691,7 +702,8 @@ namespace AbstractTcpLib
                     }
                     catch (Exception e)
                     {
-                        throw new Exception(e.Message);
+                        sendErr = e.Message;
+                        succeeded = false;
                     }
                     sendComplete.Set();
                 }), socket);
@@ -703,7 +715,11 @@ namespace AbstractTcpLib
             }
             if ( blockUntilSent )
                 sendComplete.WaitOne();
-            return true;
+            if ( succeeded == false )
+            {
+                errMsg = sendErr;
+            }
+            return succeeded;
         }
 
         /// <summary>

@@ -189,7 +189,10 @@ namespace AbstractTcpLib {
                 }
             });
             commandHook += cmdHook;
-            Send(retObj, out errMsg, true);
+            if (!Send(retObj, out errMsg, true)) {
+                commandHook -= cmdHook;
+                return false;
+            }
             createComplete.WaitOne(10 * 1000);
             errMsg = em;
             commandHook -= cmdHook;

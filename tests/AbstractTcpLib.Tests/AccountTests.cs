@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Threading.Tasks;
 using AbstractTcpLib;
 using Xunit;
 using static AbstractTcpLib.Core;
@@ -35,6 +36,24 @@ namespace AbstractTcpLib.Tests
                 intruder.Login("alice", "guess");
                 Assert.False(intruder.Connect("127.0.0.1", h.port, "beta", out errMsg));
                 Assert.Equal("Auth failure.", errMsg);
+                client.Close();
+            }
+        }
+
+        [Fact]
+        public void EncryptedSubSessionThatTheServerRefusesReportsTheFailure()
+        {
+            UseStore("subsession", "user\talice\tsecret", "group\tUsers\talice");
+            using (Harness h = new Harness(23132, useEncryption: true, requireLogin: true))
+            {
+                Client client = new Client(new BlockingCollection<CommData>().Add);
+                client.Login("alice", "secret");
+                Assert.True(client.Connect("127.0.0.1", h.port, "alpha", out string errMsg, true), errMsg);
+                UseStore("subsession-changed", "user\talice\tchanged", "group\tUsers\talice");
+                Task<bool> create = Task.Run(() => client.CreateSubSession("sub", out errMsg));
+                Assert.True(create.Wait(20000), "CreateSubSession did not return.");
+                Assert.False(create.Result);
+                Assert.NotEqual("", errMsg);
                 client.Close();
             }
         }

@@ -1,5 +1,9 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using AbstractTcpLib;
 using Xunit;
 using static AbstractTcpLib.Core;
@@ -102,6 +106,30 @@ namespace AbstractTcpLib.Tests
                 h.server.Close();
                 Assert.True(Harness.Eventually(() => !beta.Connected()));
             }
+        }
+
+        [Fact]
+        public void SendThatTheServerResetsReturnsFalse()
+        {
+            ManualResetEvent gate = new ManualResetEvent(false);
+            Server server = new Server(data => { if ("stop reading".Equals(data.deSerialized)) gate.WaitOne(); });
+            server.Start(IPAddress.Loopback, 23146);
+            Assert.True(Harness.Eventually(server.Running));
+            Client client = new Client(data => { });
+            Assert.True(client.Connect("127.0.0.1", 23146, "alpha", out string errMsg), errMsg);
+            Assert.True(client.Send("stop reading", out errMsg), errMsg);
+
+            string sendErr = "";
+            Task<bool> send = Task.Run(() => client.Send(new byte[20000000], out sendErr));
+            Thread.Sleep(200);   // the send fills the buffers of a server that reads no more
+            Assert.True(server.GetSession("alpha", out Session session, out errMsg), errMsg);
+            session.GetConnectionSocket().LingerState = new LingerOption(true, 0);
+            session.GetConnectionSocket().Close();
+            Assert.True(send.Wait(10000), "The send did not return.");
+            Assert.False(send.Result);
+            Assert.NotEqual("", sendErr);
+            gate.Set();
+            server.Close();
         }
     }
 }
