@@ -39,6 +39,13 @@ namespace AbstractTcpLib.Tests
                 BlockingCollection<object> responses = new BlockingCollection<object>();
                 Assert.True(client.SendRequest("unknown", clientSub, 1, responses.Add, () => responses.Add("timeout"), 300));
                 Assert.Equal("timeout", Harness.Next(responses));
+
+                // A processor that answers one request and not the next: the next ends in its timeout too.
+                Assert.True(h.server.CreateRequestProcessor("once", (t, request) => { if ((int)request == 1) t.Respond("one"); }, out string errMsg), errMsg);
+                Assert.True(client.SendRequest("once", clientSub, 1, responses.Add, () => responses.Add("timeout"), 300));
+                Assert.Equal("one", Harness.Next(responses));
+                Assert.True(client.SendRequest("once", clientSub, 2, responses.Add, () => responses.Add("timeout"), 300));
+                Assert.Equal("timeout", Harness.Next(responses));
                 client.Close();
             }
         }

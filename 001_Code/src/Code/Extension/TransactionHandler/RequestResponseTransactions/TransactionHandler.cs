@@ -45,7 +45,10 @@ namespace AbstractTcpLib.RequestResponseTransactions
             req.removeRequest = () => {
                 Request reqOut;
                 this.RequestQueue.TryRemove(req.GetRequestId(), out reqOut); };
-            return req.Send(session, request, out requestFailureMsg);
+            if (req.Send(session, request, out requestFailureMsg))
+                return true;
+            req.Cancel();
+            return false;
         }
 
         [Serializable]
@@ -244,15 +247,23 @@ namespace AbstractTcpLib.RequestResponseTransactions
             object request = xml.content[0].Value;
             ThreadPool.QueueUserWorkItem(new WaitCallback(x => {
                 string errorMessage;
-                transaction.processor(transaction, request);
-                if (transaction.GetResponse() == null)
+                Transaction reply = new Transaction(type, transaction.processor);   //one for each request, so that no other request's response is sent
+                try
+                {
+                    reply.processor(reply, request);
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                if (reply.GetResponse() == null)
                     return;
                 AbstractTcpLib.XmlObject q = new AbstractTcpLib.XmlObject("ATcpLib");
                 q.AddAttribute("internal", "response");
                 q.AddAttribute("id", requestId);
                 q.AddAttribute("sessionId", sessionId);
                 q.AddAttribute("type", type);
-                q.content.Add(new KeyValuePair<AbstractTcpLib.XmlObjectType, object>(AbstractTcpLib.XmlObjectType.Text, transaction.GetResponse()));
+                q.content.Add(new KeyValuePair<AbstractTcpLib.XmlObjectType, object>(AbstractTcpLib.XmlObjectType.Text, reply.GetResponse()));
                 string subSessionId = sessionId.Contains("\\") ? sessionId.Split('\\')[1] : "";
                 sessionId = sessionId.Contains("\\") ? sessionId.Split('\\')[0] : sessionId;
                 if (server != null)
