@@ -197,6 +197,8 @@ namespace AbstractTcpLib
             {
                 errMsg = "Could not send file data to the remote machine. The error message returned is: " + errMsg;
                 running = false;
+                fileStream.Close();
+                session.RemoveCommandHook( CommandHook );
                 return false;
             }
             DateTime timeout = DateTime.Now.AddSeconds(5);
@@ -208,11 +210,16 @@ namespace AbstractTcpLib
             {
                 errMsg = "No reply from remote machine while setting up file transfer: The error message returned is: " + errMsg;
                 running = false;
+                fileStream.Close();
+                session.RemoveCommandHook( CommandHook );
                 return false;
             }
             else if ( setupReply.GetAttribute("", "state").Equals("false") )
             {
                 errMsg = setupReply.GetAttribute("", "errorMessage");
+                running = false;
+                fileStream.Close();
+                session.RemoveCommandHook( CommandHook );
                 return false;
             }
             else
@@ -270,7 +277,7 @@ namespace AbstractTcpLib
                 {
                     lastError = "Aborted by remote machine. The error returned is: " + o.GetAttribute("", "errorMessage");
                     running = false;
-                    transferError?.Invoke( lastError );
+                    canceled = true;
                     Close();
                     o.AddAttribute("handled", "true");
                 }
@@ -296,6 +303,8 @@ namespace AbstractTcpLib
                             o.EditAttribute("", "internal", "FileTransferAbort");
                             o.AddAttribute("errorMessage", "Synchronization error or bad data received as file bytes. (" + e.Message + ")");
                             session.Send(o, out err);
+                            lastError = o.GetAttribute("", "errorMessage");
+                            canceled = true;
                             Close();
                             o.AddAttribute("handled", "true");
                         }
@@ -333,6 +342,8 @@ namespace AbstractTcpLib
                                 o.EditAttribute("", "internal", "FileTransferAbort");
                                 o.AddAttribute("errorMessage", "Could not write file bytes. (" + e.Message + ")");
                                 session.Send(o, out err);
+                                lastError = o.GetAttribute("", "errorMessage");
+                                canceled = true;
                                 Close();
                                 o.AddAttribute("handled", "true");
                             }
@@ -369,12 +380,12 @@ namespace AbstractTcpLib
                 if ( session.Send(buffer, out errMsg, true) == false )
                 {
                     errMsg = "Could not send file data to the remote machine. The error message returned is: " + errMsg;
-                    transferError?.Invoke( errMsg );
+                    lastError = errMsg;
                     running = false;
                 }
                 try
                 {
-                    temp = totalBytesSent / fileSize;
+                    temp = (totalBytesSent + size) / fileSize;
                     temp *= 100;
                     temp = temp < 0 ? 0 : temp;
                     temp = temp > 100 ? 100 : temp;
@@ -405,7 +416,7 @@ namespace AbstractTcpLib
                 if ( session.Send( send, out errMsg ) == false )
                 {
                     errMsg = "Could not finalize this file transfer. The error message returned is: " + errMsg;
-                    transferError?.Invoke( errMsg );
+                    lastError = errMsg;
                     running = false;
                 }
                 while ( finalizeReply == null && running == true )
@@ -414,6 +425,10 @@ namespace AbstractTcpLib
                 }
                 if ( running == false )
                 {
+                    if ( lastError != null && lastError != "" )
+                    {
+                        canceled = true;
+                    }
                     Close();
                     return;
                 }

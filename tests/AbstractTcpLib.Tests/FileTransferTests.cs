@@ -47,6 +47,11 @@ namespace AbstractTcpLib.Tests
 
                 Assert.False(sub.SendFile(Path.Combine(target, "missing.bin"), target, "x.bin", null, null, null, out errMsg));
                 Assert.Equal("The file does not exist.", errMsg);
+
+                // A target the receiver refuses: the source file is not left open.
+                Assert.False(sub.SendFile(source, source, "x.bin", null, null, null, out errMsg));
+                Assert.StartsWith("Could not create the directory", errMsg);
+                File.Open(source, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
                 client.Close();
             }
         }
@@ -76,22 +81,39 @@ namespace AbstractTcpLib.Tests
         }
 
         [Fact]
-        public void CancelReachesTheErrorCallbacksOfBothEnds()
+        public void CanceledAndFailedTransfersReachOnlyTheErrorCallbacks()
         {
             using (Harness h = new Harness(23153))
             {
                 BlockingCollection<string> errors = new BlockingCollection<string>();
-                h.server.receivingFile = transfer => transfer.transferError = errors.Add;
+                h.server.receivingFile = transfer => { transfer.transferError = errors.Add; transfer.transferComplete = () => errors.Add("complete"); };
                 Client client = h.Connect("alpha", new BlockingCollection<CommData>());
-                Session sub = Harness.CreateSubSession(client, "files");
                 string folder = TempFolder(), source = Path.Combine(folder, "big.bin");
                 File.WriteAllBytes(source, new byte[20000000]);
 
-                Assert.True(sub.SendFile(source, Path.Combine(folder, "target"), "big.bin", null, null, errors.Add, out string errMsg), errMsg);
+                // Canceled by the sender: both ends report it.
+                Session sub = Harness.CreateSubSession(client, "files");
+                Assert.True(sub.SendFile(source, Path.Combine(folder, "target"), "big.bin", () => errors.Add("complete"), null, errors.Add, out string errMsg), errMsg);
                 sub.GetCurrentFileTransfer().Cancel();
                 string[] both = { Harness.Next(errors), Harness.Next(errors) };
                 Assert.Contains("Canceled by user", both);
                 Assert.Contains("Aborted by remote machine. The error returned is: Canceled by user", both);
+                Assert.False(errors.TryTake(out string _, 500), "A canceled transfer was also reported complete.");
+
+                // The receiver's disk is full: both ends report the write error.
+                sub = Harness.CreateSubSession(client, "full");
+                Assert.True(sub.SendFile(source, "/dev", "full", () => errors.Add("complete"), null, errors.Add, out errMsg), errMsg);
+                both = new[] { Harness.Next(errors), Harness.Next(errors) };
+                Assert.Contains(both, e => e.StartsWith("Could not write file bytes."));
+                Assert.Contains(both, e => e.StartsWith("Aborted by remote machine. The error returned is: Could not write file bytes."));
+                Assert.False(errors.TryTake(out string _, 500), "A failed transfer was also reported complete.");
+
+                // The sender's session closes while it sends.
+                sub = Harness.CreateSubSession(client, "closed");
+                Assert.True(sub.SendFile(source, folder, "copy.bin", () => errors.Add("complete"), null, errors.Add, out errMsg), errMsg);
+                Assert.True(client.CloseSubSession("closed", out errMsg), errMsg);
+                Assert.StartsWith("Could not send file data to the remote machine.", Harness.Next(errors));
+                Assert.False(errors.TryTake(out string _, 500), "A failed transfer was also reported complete.");
                 client.Close();
                 Directory.Delete(folder, true);
             }
