@@ -267,6 +267,7 @@ namespace AbstractTcpLib
                 {
                     lastError = "Aborted by remote machine. The error returned is: " + o.GetAttribute("", "errorMessage");
                     running = false;
+                    canceled = true;
                     o.AddAttribute("handled", "true");
                 }
             }
@@ -381,6 +382,7 @@ namespace AbstractTcpLib
                 {
                     errMsg = "Could not send file data to the remote machine. The error message returned is: " + errMsg;
                     lastError = errMsg;
+                    canceled = true;
                     running = false;
                 }
                 try
@@ -417,6 +419,7 @@ namespace AbstractTcpLib
                 {
                     errMsg = "Could not finalize this file transfer. The error message returned is: " + errMsg;
                     lastError = errMsg;
+                    canceled = true;
                     running = false;
                 }
                 while ( finalizeReply == null && running == true )
@@ -425,10 +428,6 @@ namespace AbstractTcpLib
                 }
                 if ( running == false )
                 {
-                    if ( lastError != null && lastError != "" )
-                    {
-                        canceled = true;
-                    }
                     Close();
                     return;
                 }
