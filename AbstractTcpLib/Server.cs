@@ -237,10 +237,6 @@ namespace AbstractTcpLib
             {
                 return;
             }
-            if(xml.GetAttribute("", "handled").ToLower().Equals("true"))
-            {
-                return;
-            }
             if (type.Equals("request"))
             {
                 string req;
