@@ -88,14 +88,12 @@ namespace AbstractTcpLib {
                     }
                 }
 
-                    XmlObject retObj = Utilities.GetInternalObj("Sendfile", "");
-
                     ManualResetEvent getComplete = new ManualResetEvent(false);
                     ReceivingFileHook rfh = null;
                     bool retval = false;
                     errMsg = "";
                     getComplete.Reset();
-                    retObj = Utilities.GetInternalObj("SendFile", sourceFilePath);
+                    XmlObject retObj = Utilities.GetInternalObj("SendFile", sourceFilePath);
                     retObj.AddAttribute("TargetFolder", targetFolderPath);
                     retObj.AddAttribute("FileName", targetFileName);
 
@@ -178,7 +176,7 @@ namespace AbstractTcpLib {
             CommandHandlerHook cmdHook = null;
             retObj.AddAttribute("subSessionName", subSessionName);
             if (!finalPsk.Equals("")) {
-                retObj.content.Add(new KeyValuePair<XmlObjectType, object>(XmlObjectType.Element, Convert.FromBase64String(Convert.ToBase64String(Encoding.UTF8.GetBytes(finalPsk)))));
+                retObj.content.Add(new KeyValuePair<XmlObjectType, object>(XmlObjectType.Element, Encoding.UTF8.GetBytes(finalPsk)));
             }
             createComplete.Reset();
             cmdHook = new CommandHandlerHook((XmlObject o) => {
