@@ -552,7 +552,7 @@ namespace AbstractTcpLib
             }
             string command = cmd.GetAttribute("", "internal");
             string originId = cmd.GetAttribute("", "id");
-            bool handled = cmd.GetAttribute("", "handled").ToLower().Equals("true") ? true : false;
+            bool handled = cmd.GetAttribute("", "handled").ToLower().Equals("true");
             if ( handled == false )
             {
                 if ( command.Equals("request"))

@@ -335,7 +335,7 @@ namespace AbstractTcpLib {
             commandHook?.Invoke(xml);
             string internalAttribVal = xml.GetAttribute("", "internal");
             string fromId = xml.GetAttribute("", "id");
-            bool handled = xml.GetAttribute("", "handled").ToLower().Equals("true") ? true : false;
+            bool handled = xml.GetAttribute("", "handled").ToLower().Equals("true");
             if (internalAttribVal.Equals("FileTransferAbort")) {
                 if (fileTransfer != null) {
                     fileTransfer = null;
