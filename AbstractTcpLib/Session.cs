@@ -93,9 +93,9 @@ namespace AbstractTcpLib {
                     bool retval = false;
                     errMsg = "";
                     getComplete.Reset();
-                    XmlObject retObj = Utilities.GetInternalObj("SendFile", sourceFilePath);
-                    retObj.AddAttribute("TargetFolder", targetFolderPath);
-                    retObj.AddAttribute("FileName", targetFileName);
+                    XmlObject xml = Utilities.GetInternalObj("SendFile", sourceFilePath);
+                    xml.AddAttribute("TargetFolder", targetFolderPath);
+                    xml.AddAttribute("FileName", targetFileName);
 
 
                     rfh = new ReceivingFileHook((FileTransfer transfer) => {
@@ -113,7 +113,7 @@ namespace AbstractTcpLib {
 
                     receivingFileHook = rfh;
 
-                    Send(retObj, out errMsg, true);
+                    Send(xml, out errMsg, true);
                     getComplete.WaitOne(5000);
                     if (!retval) {
                         errMsg = lastError;
@@ -171,12 +171,12 @@ namespace AbstractTcpLib {
         public bool CreateSubSession(string subSessionName, out string errMsg, string finalPsk = "") {
             string em = "";
             bool retVal = false;
-            XmlObject retObj = Utilities.GetInternalObj("CreateSubSession", "");
+            XmlObject xml = Utilities.GetInternalObj("CreateSubSession", "");
             ManualResetEvent createComplete = new ManualResetEvent(false);
             CommandHandlerHook cmdHook = null;
-            retObj.AddAttribute("subSessionName", subSessionName);
+            xml.AddAttribute("subSessionName", subSessionName);
             if (!finalPsk.Equals("")) {
-                retObj.content.Add(new KeyValuePair<XmlObjectType, object>(XmlObjectType.Element, Encoding.UTF8.GetBytes(finalPsk)));
+                xml.content.Add(new KeyValuePair<XmlObjectType, object>(XmlObjectType.Element, Encoding.UTF8.GetBytes(finalPsk)));
             }
             createComplete.Reset();
             cmdHook = new CommandHandlerHook((XmlObject o) => {
@@ -187,7 +187,7 @@ namespace AbstractTcpLib {
                 }
             });
             commandHook += cmdHook;
-            if (!Send(retObj, out errMsg, true)) {
+            if (!Send(xml, out errMsg, true)) {
                 commandHook -= cmdHook;
                 return false;
             }
@@ -238,9 +238,9 @@ namespace AbstractTcpLib {
             if (useEncryption & doPskUpdate) {
 
                 string pskToUse = finalPsk == "" ? GetRandom16CharacterString() : finalPsk;
-                XmlObject retObj = Utilities.GetInternalObj("updatepsk", "");
-                retObj.AddTextContent(pskToUse);
-                if (!SendObject(retObj, out errMsg, true, null, useEncryption, this.encryptor,true)) {
+                XmlObject xml = Utilities.GetInternalObj("updatepsk", "");
+                xml.AddTextContent(pskToUse);
+                if (!SendObject(xml, out errMsg, true, null, useEncryption, this.encryptor,true)) {
                     running = false;
                     connection.Close();
                     callback.Invoke(new CommData(Utilities.GetInternalObj("disconnected", ""), id));
