@@ -518,8 +518,6 @@ namespace AbstractTcpLib
                 options.compression = (useEncryption) ? Core.PacketOptions.Compression.Disabled : Core.PacketOptions.Compression.Enabled;
                 options.arrayEncoding = Core.PacketOptions.ArrayEncoding.Enabled;
 
-                byte optionByte = options.GetOptionsByte();
-
                 Byte[] packet = CreatePacket(rawBytes, encryptor, useEncryption, options);
 
                 return packet;
@@ -647,8 +645,6 @@ namespace AbstractTcpLib
                     Type typeToDeserialize = null;
 
                     assemblyName = targetAssembly.FullName;
-
-                    Assembly ass = Assembly.Load(assemblyName);
 
                     typeToDeserialize = Type.GetType(String.Format("{0}, {1}", typeName, assemblyName), false, true);
 
