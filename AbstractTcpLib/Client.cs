@@ -627,9 +627,9 @@ namespace AbstractTcpLib
                 }
                 else if (command.Equals("FileTransferSetup"))
                 {                    
-                    string eMgs = "";                  
+                    string errMsg = "";                  
                     string subSessionId = cmd.GetAttribute("", "id");
-                    if (GetSubSession(subSessionId, out Session subSession, out eMgs) == true)
+                    if (GetSubSession(subSessionId, out Session subSession, out errMsg) == true)
                     {
                         receivingAFile?.Invoke(subSession.GetCurrentFileTransfer());
                     }
