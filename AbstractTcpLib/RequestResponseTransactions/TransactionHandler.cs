@@ -17,24 +17,24 @@ namespace AbstractTcpLib.RequestResponseTransactions
         public delegate void TimeoutHandler();
 
         private ConcurrentDictionary<string, Request> RequestQueue;
-        private AbstractTcpLib.Server server;
-        private AbstractTcpLib.Client client;
+        private Server server;
+        private Client client;
         private string requestFailureMsg;
 
-        public TransactionHandler(AbstractTcpLib.Server server)
+        public TransactionHandler(Server server)
         {
             this.server = server;
             this.RequestQueue = new ConcurrentDictionary<string, Request>();
         }
 
-        public TransactionHandler(AbstractTcpLib.Client client)
+        public TransactionHandler(Client client)
         {
             this.client = client;
             this.RequestQueue = new ConcurrentDictionary<string, Request>();
         }
 
 
-        public bool SendRequest(string type, AbstractTcpLib.Session session, object request, ResponseHandler handleResponse, TimeoutHandler handleTimeout = null, uint timeoutMs = 0)
+        public bool SendRequest(string type, Session session, object request, ResponseHandler handleResponse, TimeoutHandler handleTimeout = null, uint timeoutMs = 0)
         {
             Request req = new Request(type, handleResponse, handleTimeout, timeoutMs);
             if (!RequestQueue.TryAdd(req.GetRequestId(), req))
@@ -67,7 +67,7 @@ namespace AbstractTcpLib.RequestResponseTransactions
 
             private object request;
             private string sessionId;
-            private AbstractTcpLib.XmlObject q;
+            private XmlObject q;
             private bool complete;
             private bool cancel;
             private object threadLock;
@@ -86,18 +86,18 @@ namespace AbstractTcpLib.RequestResponseTransactions
                 this.threadLock = new object();
             }
 
-            public bool Send(AbstractTcpLib.Session session, object request, out string errMessag)
+            public bool Send(Session session, object request, out string errMessag)
             {
                 errMessag = "";
                 this.request = request;
                 this.sessionId = session.GetSessionId().Contains("\\") || session.parentId == null ? session.GetSessionId() : session.parentId + "\\" + session.GetSessionId();
 
-                this.q = new AbstractTcpLib.XmlObject("ATcpLib");
+                this.q = new XmlObject("ATcpLib");
                 this.q.AddAttribute("internal", "request");
                 this.q.AddAttribute("id", this.requestId);
                 this.q.AddAttribute("sessionId", this.sessionId);
                 this.q.AddAttribute("type", this.type);
-                this.q.content.Add(new KeyValuePair<AbstractTcpLib.XmlObjectType, object>(AbstractTcpLib.XmlObjectType.Text, request));
+                this.q.content.Add(new KeyValuePair<XmlObjectType, object>(XmlObjectType.Text, request));
 
                 if (timeoutMs > 0 && this.handleTimeout != null)
                 {
@@ -162,7 +162,7 @@ namespace AbstractTcpLib.RequestResponseTransactions
                 return this.requestId;
             }
 
-            public void ResponseHandler(AbstractTcpLib.XmlObject xml)
+            public void ResponseHandler(XmlObject xml)
             {
                 lock(threadLock)
                 {
@@ -209,7 +209,7 @@ namespace AbstractTcpLib.RequestResponseTransactions
 
         
 
-        public bool HandleResponse(AbstractTcpLib.XmlObject xml, out string errMsg)
+        public bool HandleResponse(XmlObject xml, out string errMsg)
         {
             errMsg = "";
             string type = xml.GetAttribute("", "type");
@@ -222,17 +222,17 @@ namespace AbstractTcpLib.RequestResponseTransactions
                 errMsg = "Request not found in the RequestQueue. The response can not be processed.";
                 return false;
             }
-            ThreadPool.QueueUserWorkItem(new WaitCallback(xmlo => request.ResponseHandler((AbstractTcpLib.XmlObject)xmlo)), xml);
+            ThreadPool.QueueUserWorkItem(new WaitCallback(xmlo => request.ResponseHandler((XmlObject)xmlo)), xml);
             return true;
         }
 
-        public bool HandleRequest(AbstractTcpLib.XmlObject xml, out string errMsg)
+        public bool HandleRequest(XmlObject xml, out string errMsg)
         {
             errMsg = "";
             string type = xml.GetAttribute("", "type");
             string sessionId = xml.GetAttribute("", "sessionId");
             string requestId = xml.GetAttribute("", "id");
-            AbstractTcpLib.Session session = null;
+            Session session = null;
             Transaction transaction;
             if (!transactionQueue.TryGetValue(type, out transaction))
             {
@@ -258,12 +258,12 @@ namespace AbstractTcpLib.RequestResponseTransactions
                 }
                 if (reply.GetResponse() == null)
                     return;
-                AbstractTcpLib.XmlObject q = new AbstractTcpLib.XmlObject("ATcpLib");
+                XmlObject q = new XmlObject("ATcpLib");
                 q.AddAttribute("internal", "response");
                 q.AddAttribute("id", requestId);
                 q.AddAttribute("sessionId", sessionId);
                 q.AddAttribute("type", type);
-                q.content.Add(new KeyValuePair<AbstractTcpLib.XmlObjectType, object>(AbstractTcpLib.XmlObjectType.Text, reply.GetResponse()));
+                q.content.Add(new KeyValuePair<XmlObjectType, object>(XmlObjectType.Text, reply.GetResponse()));
                 string subSessionId = sessionId.Contains("\\") ? sessionId.Split('\\')[1] : "";
                 sessionId = sessionId.Contains("\\") ? sessionId.Split('\\')[0] : sessionId;
                 if (server != null)
